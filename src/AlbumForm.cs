@@ -157,26 +157,24 @@ namespace IxneTro.Album
 		
 		void RotateClockWise ()
 		{
-			Rotate (EncoderValue.TransformRotate90);
+			m_picture.RotateClockWise ();
+			Rotate ();
 		}
 		
 		void RotateCounterClockWise ()
 		{
-			Rotate (EncoderValue.TransformRotate270);
+			m_picture.RotateCounterClockWise ();
+			Rotate ();
 		}
 
-		void Rotate (EncoderValue v)
+		void Rotate ()
 		{
 			string fileName = this.ImageFileName;
 			string fileTemp = fileName + "-temp-rotate";
 			
 			// Rotate, bitch
-			System.Drawing.Imaging.Encoder myEncoder = System.Drawing.Imaging.Encoder.Transformation;
-			EncoderParameters parms = new EncoderParameters(1);
-			EncoderParameter parm = new EncoderParameter(myEncoder, (long)v);
-			parms.Param[0] = parm;
 			ImageCodecInfo jpgInfo = GetEncoderInfo("image/jpeg");
-			m_picture.Image.Save (fileTemp, jpgInfo, parms);
+			m_picture.Image.Save (fileTemp, jpgInfo, null);
 			
 			// Save it to the file...this is so freaking evil
 			this.ImageFileName = "";

@@ -27,12 +27,14 @@ namespace IxneTro.Album
 		
 		public void RotateClockWise ()
 		{
+			this.Image = new Bitmap (m_image);
 			m_image.RotateFlip (RotateFlipType.Rotate90FlipNone);
 			this.Invalidate ();
 		}
 		
 		public void RotateCounterClockWise ()
 		{
+			this.Image = new Bitmap (m_image);
 			m_image.RotateFlip (RotateFlipType.Rotate270FlipNone);
 			this.Invalidate ();
 		}

@@ -157,6 +157,25 @@ namespace IxneTro.Album.Tests
 		}
 		
 		[Fact]
+		public void TurnRewritesTheFileAQuarterEachWay ()
+		{
+			MakePhoto ("beach-7.jpg", 64, 32);
+			Open ();
+			Select ("beach-7.jpg");
+			Application.DoEvents ();
+			m_form.Refresh ();
+			
+			Press (Keys.Control | Keys.R);
+			Assert.Equal (Tuple.Create (new Size (32, 64), true), ReadPhoto ("beach-7.jpg"));
+			Assert.Equal (new Size (32, 64), m_picture.Image.Size);
+			m_form.Refresh ();
+			
+			Press (Keys.Control | Keys.L);
+			Assert.Equal (Tuple.Create (new Size (64, 32), true), ReadPhoto ("beach-7.jpg"));
+			Assert.Equal (new Size (64, 32), m_picture.Image.Size);
+		}
+		
+		[Fact]
 		public void SmallerCopyIsHalfOrAQuarterAndListed ()
 		{
 			MakePhoto ("a.jpg", 64, 32);
