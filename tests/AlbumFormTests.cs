@@ -196,10 +196,13 @@ namespace IxneTro.Album.Tests
 		[Theory]
 		[InlineData ("my-trip-7.jpg", "my-trip-1.jpg")]
 		[InlineData ("shore.jpg", "shore-1.jpg")]
-		public void SeriesNameDropsTheExtensionAndATrailingNumber (string named, string renamed)
+		[InlineData ("beach-3.jpg", "beach-2.jpg", "beach-1.jpg")]
+		public void SeriesRenameTakesTheNameLessItsNumberAndTheFirstFreeNumber (string named, string renamed, params string[] taken)
 		{
 			MakePhoto (named, 32, 16);
 			MakePhoto ("x.jpg", 32, 16);
+			foreach (string name in taken)
+				MakePhoto (name, 32, 16);
 			Open ();
 			
 			Select (named);
@@ -211,23 +214,6 @@ namespace IxneTro.Album.Tests
 			Assert.True (File.Exists (renamed));
 			Assert.Equal (renamed, item.Text);
 			Assert.NotNull (m_picture.Image);
-		}
-		
-		[Fact]
-		public void SeriesRenameTakesTheFirstFreeNumber ()
-		{
-			MakePhoto ("beach-1.jpg", 32, 16);
-			MakePhoto ("beach-3.jpg", 32, 16);
-			MakePhoto ("x.jpg", 32, 16);
-			Open ();
-			
-			Select ("beach-3.jpg");
-			Press (Keys.Control | Keys.U);
-			Select ("x.jpg");
-			Press (Keys.Control | Keys.N);
-			
-			Assert.True (File.Exists ("beach-2.jpg"));
-			Assert.False (File.Exists ("x.jpg"));
 		}
 		
 		[Theory]
