@@ -169,6 +169,10 @@ namespace IxneTro.Album
 
 		void Rotate ()
 		{
+			// Nothing to turn if there is no image
+			if (m_picture.Image == null)
+				return;
+			
 			string fileName = this.ImageFileName;
 			string fileTemp = fileName + "-temp-rotate";
 			
@@ -195,6 +199,10 @@ namespace IxneTro.Album
 		
 		void SaveMiniImage (int scale)
 		{
+			// Nothing to scale if there is no image
+			if (m_picture.Image == null)
+				return;
+			
 			// Make a new filename
 			string fileBase = m_imageFile.Name.Replace (m_imageFile.Extension, "");
 			string miniFile = string.Format ("{0}-small{1}", fileBase,
@@ -354,9 +362,12 @@ namespace IxneTro.Album
 			object sender,
 			System.Windows.Forms.LabelEditEventArgs evt)
 		{
-			// Nothing to do if the edit was cancelled
-			if (evt.Label == null)
+			// Nothing to do if the edit was cancelled or the name left blank
+			if (string.IsNullOrWhiteSpace (evt.Label))
+			{
+				evt.CancelEdit = true;
 				return;
+			}
 			
 			string oldFilename = m_fileList.Items [evt.Item].Text;
 			string newFilename = evt.Label;

@@ -27,6 +27,8 @@ namespace IxneTro.Album
 		
 		public void RotateClockWise ()
 		{
+			if (m_image == null)
+				return;
 			this.Image = new Bitmap (m_image);
 			m_image.RotateFlip (RotateFlipType.Rotate90FlipNone);
 			this.Invalidate ();
@@ -34,6 +36,8 @@ namespace IxneTro.Album
 		
 		public void RotateCounterClockWise ()
 		{
+			if (m_image == null)
+				return;
 			this.Image = new Bitmap (m_image);
 			m_image.RotateFlip (RotateFlipType.Rotate270FlipNone);
 			this.Invalidate ();

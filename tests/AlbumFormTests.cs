@@ -160,7 +160,15 @@ namespace IxneTro.Album.Tests
 		public void TurnRewritesTheFileAQuarterEachWay ()
 		{
 			MakePhoto ("beach-7.jpg", 64, 32);
+			File.WriteAllText ("broken.jpg", "not a picture");
 			Open ();
+			
+			// With no picture shown, the keys turn nothing
+			Press (Keys.Control | Keys.R);
+			Select ("broken.jpg");
+			Press (Keys.Control | Keys.L);
+			Assert.Equal ("not a picture", File.ReadAllText ("broken.jpg"));
+			
 			Select ("beach-7.jpg");
 			Application.DoEvents ();
 			m_form.Refresh ();
@@ -180,7 +188,14 @@ namespace IxneTro.Album.Tests
 		{
 			MakePhoto ("a.jpg", 64, 32);
 			MakePhoto ("b.jpg", 64, 32);
+			File.WriteAllText ("broken.jpg", "not a picture");
 			Open ();
+			
+			// With no picture shown, nothing is written
+			Press (Keys.Control | Keys.D2);
+			Select ("broken.jpg");
+			Press (Keys.Control | Keys.D4);
+			Assert.Equal (3, Directory.GetFiles (".").Length);
 			
 			Select ("a.jpg");
 			Press (Keys.Control | Keys.D2);
@@ -242,6 +257,7 @@ namespace IxneTro.Album.Tests
 			Open ();
 			
 			EditLabel (Select ("a.jpg"), null);
+			EditLabel (Select ("a.jpg"), " ");
 			Assert.Equal (new[] { "a.jpg" }, Directory.GetFiles (".").Select (Path.GetFileName).ToArray ());
 		}
 		
