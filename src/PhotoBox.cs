@@ -54,17 +54,17 @@ namespace IxneTro.Album
 			
 			// Determine which dimension has more image
 			float areaWide = (float) m_image.Size.Width /
-				(float) this.ClientSize.Width;
+				this.ClientSize.Width;
 			float areaTall = (float) m_image.Size.Height /
-				(float) this.ClientSize.Height;
+				this.ClientSize.Height;
 			
 			float newWide = this.ClientSize.Width;
 			float newTall = this.ClientSize.Height;
 			
 			if (areaTall >= areaWide)
-				newWide = (float) m_image.Size.Width / areaTall;
+				newWide = m_image.Size.Width / areaTall;
 			else
-				newTall = (float) m_image.Size.Height / areaWide;
+				newTall = m_image.Size.Height / areaWide;
 			
 			SizeF newSize = new SizeF (newWide, newTall);
 			PointF point = new PointF (0, 0);
